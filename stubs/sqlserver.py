@@ -62,10 +62,10 @@ def is_int(values):
     return values and all(type(v) is int and -2 ** 31 <= v < 2 ** 31 for v in values)
 
 
-def value_bytes(is_int, value):
+def value_bytes(integer, value):
     if value is None:
-        return b'\0' if is_int else b'\xff\xff'
-    if is_int:
+        return b'\0' if integer else b'\xff\xff'
+    if integer:
         return b'\x04' + struct.pack('<i', value)
     text = str(value).encode('utf-16le')
     return struct.pack('<H', len(text)) + text
