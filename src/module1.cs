@@ -94,12 +94,11 @@ namespace SynRet {
 
                     using (var dstConn = new SqlConnection(dstConnString)) {
                         dstConn.Open();
-                        // Finds the newest bill this register already has on the server and adds
-                        // one second. With no server rows it falls back to a fixed start date, so
-                        // every local row counts as new. Style 120 with nchar(19) yields
-                        // "yyyy-mm-dd hh:mi:ss", which the next batch parses back with the same
-                        // style.
-                        trgCmd = new SqlCommand("select CONVERT(nchar(19),DATEADD(s,1,ISNULL(max(billdatetime),'2000-01-01 00:00:01')),120) from retail where (flag = 101 or flag = 103 or flag = 100) and  SCash = @scash", dstConn);
+                        // Finds the newest bill this register already has on the server. With no
+                        // server rows it falls back to a fixed start date, so every local row counts
+                        // as new. Style 121 with nchar(23) yields "yyyy-mm-dd hh:mi:ss.mmm", which
+                        // the next batch parses back with the same style, so every later bill counts.
+                        trgCmd = new SqlCommand("select CONVERT(nchar(23),ISNULL(max(billdatetime),'2000-01-01 00:00:01'),121) from retail where (flag = 101 or flag = 103 or flag = 100) and  SCash = @scash", dstConn);
                         trgCmd.Parameters.AddWithValue("@scash", lastScash);
                         string lastBillDateTime = Convert.ToString(trgCmd.ExecuteScalar());
                         Log("Последняя запись в серверной таблице: " + lastBillDateTime);
@@ -115,7 +114,7 @@ namespace SynRet {
 		CAST(billnumber AS nchar(18)) AS billnumber, 
         CAST(quantity AS numeric(15,3)) AS quantity,CAST(price AS numeric(15,2)) AS price,  
         CAST(paytype AS nchar(2)) AS paytype,CAST(operator AS nvarchar(15)) AS operator,flag,IDDocSale,IDDocRet,IDNom INTO #retail 
-     FROM retail WHERE SCash = '" + EscapeLiteral(lastScash) + @"' AND (flag = 101 or flag = 103 or flag = 100) AND billdatetime > CONVERT(datetime,'" + EscapeLiteral(lastBillDateTime) + @"',120) ORDER BY billdatetime 
+     FROM retail WHERE SCash = '" + EscapeLiteral(lastScash) + @"' AND (flag = 101 or flag = 103 or flag = 100) AND billdatetime > CONVERT(datetime,'" + EscapeLiteral(lastBillDateTime) + @"',121) ORDER BY billdatetime 
 	 IF  (SELECT COUNT(*) FROM sys.objects WHERE object_id = OBJECT_ID(N'[RetPay]') OR object_id = OBJECT_ID(N'[RetCardData]') AND type in (N'U')) = 2  
 		BEGIN 
 			SELECT * INTO #RetPay FROM RetPay WHERE BillNumber IN (SELECT billnumber FROM #retail GROUP BY billnumber) 
@@ -143,7 +142,8 @@ BEGIN TRY
 ";
 
                         foreach (KeyValuePair<String, String> table in tables) {
-                            trgCmd = new SqlCommand($"select * from #{table.Key}", srcConn);
+                            // A payment table that the register lacks has no # table and is skipped.
+                            trgCmd = new SqlCommand($"IF (Not OBJECT_ID('tempdb..#{table.Key}') IS NULL) select * from #{table.Key}", srcConn);
                             SqlDataReader myReader = trgCmd.ExecuteReader();
 
                             if (myReader.HasRows) {

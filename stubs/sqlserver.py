@@ -1,9 +1,8 @@
 """Stand-in for SQL Server: python3 stubs/sqlserver.py PORT DBFILE. A TDS 7.4 server on 127.0.0.1 for
 the SqlClient calls of SynRet; SQLite runs the SQL, one connection per client (#temp tables are SQLite
 temp tables); IF, BEGIN..END, TRY..CATCH, transactions and variables run here. Datetimes are
-'yyyy-mm-dd hh:mi:ss' text (style 120).
+'yyyy-mm-dd hh:mi:ss' text.
 """
-import datetime
 import re
 import socketserver
 import sqlite3
@@ -18,7 +17,6 @@ TRAN = ('TRAN', 'TRANSACTION')
 SYS_OBJECTS = ("(SELECT name AS object_id, 'U' AS type FROM sqlite_master WHERE type = 'table' "
                "UNION ALL SELECT name, 'U' FROM sqlite_temp_master WHERE type = 'table')")
 REPLACED = {'SYS.OBJECTS': SYS_OBJECTS, 'ISNULL': 'IFNULL', '@@TRANCOUNT': 'TRANCOUNT()'}
-SECONDS = {'s': 1, 'mi': 60, 'hh': 3600, 'd': 86400}
 
 
 def split(sql):
@@ -36,11 +34,6 @@ def split(sql):
 
 def words(statement):
     return [w.upper() for w in statement[:2]] + ['', '']
-
-
-def date_add(unit, number, value):
-    moment = datetime.datetime.strptime(value[:19], '%Y-%m-%d %H:%M:%S')
-    return str(moment + datetime.timedelta(seconds=number * SECONDS[unit.lower()]))
 
 
 def b_varchar(text):
@@ -106,7 +99,7 @@ class Reader:
 class Session(socketserver.StreamRequestHandler):
     def handle(self):
         self.db = sqlite3.connect(sys.argv[2], isolation_level=None, timeout=30)
-        for name, args, function in (('CONVERT', -1, lambda kind, value, *style: value), ('DATEADD', 3, date_add),
+        for name, args, function in (('CONVERT', -1, lambda kind, value, *style: value),
                                      ('OBJECT_ID', 1, self.object_id), ('TRANCOUNT', 0, lambda: self.trancount),
                                      ('ERROR_MESSAGE', 0, lambda: self.last_error),
                                      ('ERROR_SEVERITY', 0, lambda: 16), ('ERROR_STATE', 0, lambda: 1)):
@@ -257,11 +250,11 @@ class Session(socketserver.StreamRequestHandler):
 
     def sql(self, tokens):
         """T-SQL tokens as SQLite text: N'..' literals, #temp names, ISNULL, @@trancount, sys.objects, and
-        the type or unit that opens CONVERT and DATEADD, which SQLite takes as a string."""
+        the type that opens CONVERT, which SQLite takes as a string."""
         out, i = [], 0
         while i < len(tokens):
             tok, word = tokens[i], tokens[i].upper()
-            if word in ('CONVERT', 'DATEADD') and tokens[i + 1:i + 2] == ['(']:
+            if word == 'CONVERT' and tokens[i + 1:i + 2] == ['(']:
                 comma = tokens.index(',', i)
                 out += [tok, '(', "'%s'" % ''.join(tokens[i + 2:comma])]
                 i = comma

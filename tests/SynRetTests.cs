@@ -63,9 +63,9 @@ namespace SynRet.Tests {
         public void SyncCopiesNewSalesOnce()
         {
             var (register, server) = StartRegisterAndServer(true);
-            AddSale(server, "12-01 09:00", "12", "B0", 100);
-            AddSale(server, "12-02 09:00", "7", "X7", 100);
-            foreach (var (time, bill, flag) in new[] {("09:00", "B0", 100), ("10:00", "B1", 100), ("11:00", "B2", 101), ("12:00", "B3", 103), ("12:30", "B4", 102)}) {
+            AddSale(server, "12-01 09:00:00", "12", "B0", 100);
+            AddSale(server, "12-02 09:00:00", "7", "X7", 100);
+            foreach (var (time, bill, flag) in new[] {("09:00:00", "B0", 100), ("09:00:01", "B1", 100), ("11:00:00", "B2", 101), ("12:00:00", "B3", 103), ("12:30:00", "B4", 102)}) {
                 AddSale(register, "12-01 " + time, "12", bill, flag);
             }
             foreach (var (id, bill) in new[] {(1, "B1"), (2, "B2"), (3, "B4"), (4, "B0")}) {
@@ -84,6 +84,12 @@ namespace SynRet.Tests {
 
             Assert.Equal(0, RunSynRet().Code);
             Assert.Equal("5,2,2", Query(server, "select (select count(*) from retail), (select count(*) from RetPay), (select count(*) from RetCardData)"));
+
+            // A register without the payment tables still sends its sales.
+            Query(register, "drop table RetPay");
+            AddSale(register, "12-02 09:00:00", "12", "B5", 100);
+            Assert.Equal(0, RunSynRet().Code);
+            Assert.Equal("6", Query(server, "select count(*) from retail"));
         }
 
         [Fact]
@@ -99,7 +105,7 @@ namespace SynRet.Tests {
         public void SqlErrorIsLoggedWithExitCode3AndNoPassword()
         {
             var (register, _) = StartRegisterAndServer(false);
-            AddSale(register, "12-01 10:00", "12", "B1", 100);
+            AddSale(register, "12-01 10:00:00", "12", "B1", 100);
             var (code, output) = RunSynRet();
             string log = File.ReadAllText(Path.Combine(dir, "SynRet.log"));
             Assert.Equal(3, code);
@@ -159,7 +165,7 @@ namespace SynRet.Tests {
         private static void AddSale(string connectionString, string time, string cash, string bill, int flag)
         {
             Query(connectionString, "insert into retail values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
-                    $"2026-{time}:00", 1, cash, bill, "1.5", "10.25", "1", "op", flag, 7, 0, 5);
+                    $"2026-{time}", 1, cash, bill, "1.5", "10.25", "1", "op", flag, 7, 0, 5);
         }
 
         private static string Query(string connectionString, string sql, params object[] values)
