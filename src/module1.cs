@@ -135,7 +135,7 @@ END CATCH ", srcConn);
                         Log($"Выполняем команду: {trgCmd.CommandText}");
 
                         var anyData = false;
-                        var cmdText = $@"set nocount on
+                        var cmdText = @"set nocount on
 BEGIN TRY
     BEGIN TRAN
 ";
@@ -212,7 +212,7 @@ END CATCH";
         public static void LogSqlException(SqlException ex)
         {
             StringBuilder errorMessages = new StringBuilder();
-            for (var i = 0; i <= ex.Errors.Count - 1; i++) {
+            for (var i = 0; i < ex.Errors.Count; i++) {
                 errorMessages.Append("Index #" + i + "\r\nMessage: " + ex.Errors[i].Message + "\r\nLineNumber: " +
                                      ex.Errors[i].LineNumber + "\r\nSource: " + ex.Errors[i].Source + "\r\nProcedure: " + ex.Errors[i].Procedure + "\r\n");
             }
